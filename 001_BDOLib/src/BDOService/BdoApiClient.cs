@@ -1635,15 +1635,13 @@ namespace BDOService
                         else
                         {
                             result.status = false;
-                            // When a company id is missing, the empty id itself is added, so msg
-                            // gets an empty entry instead of the search error.
-                            result.msg.Add(odbiorcaCompanyId);
+                            result.msg.Add(string.Format("Nie znaleziono podmiotu {0}", inputData.odbiorcaNip));
                         }
                     }
                     else
                     {
                         result.status = false;
-                        result.msg.Add(przewoznikCompanyId);
+                        result.msg.Add(string.Format("Nie znaleziono podmiotu {0}", inputData.przewoznikNip));
                     }
                 }
                 else

@@ -1,0 +1,7 @@
+#!/bin/bash
+# Builds everything and runs every test.
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+dotnet build stubs/BdoApi
+dotnet test tests/BDOService.Tests
