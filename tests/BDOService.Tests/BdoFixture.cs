@@ -20,6 +20,10 @@ namespace BDOService.Tests
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "bdo-tests-" + Guid.NewGuid().ToString("N"));
         public string ExeDir { get; } = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
         public Runner Service { get; }
+        public string Url { get; }
+        /// <summary>The stand-in's console log, which names each request it serves in order.</summary>
+        public string Log { get { lock (log) return log.ToString(); } }
+        private readonly System.Text.StringBuilder log = new System.Text.StringBuilder();
         private readonly Process server;
 
         public BdoFixture()
@@ -31,8 +35,12 @@ namespace BDOService.Tests
             listener.Stop();
             var root = ExeDir;
             while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root);
-            server = Process.Start(new ProcessStartInfo("dotnet", $"{root}/stubs/BdoApi/bin/Debug/net10.0/BdoApi.dll --urls {url}") { UseShellExecute = false, RedirectStandardOutput = true });
-            for (int i = 0; i < 100 && !server.StandardOutput.ReadLine().Contains("Application started"); i++) { }
+            Url = url;
+            server = new Process { StartInfo = new ProcessStartInfo("dotnet", $"{root}/stubs/BdoApi/bin/Debug/net10.0/BdoApi.dll --urls {url}") { UseShellExecute = false, RedirectStandardOutput = true } };
+            server.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
+            server.Start();
+            server.BeginOutputReadLine();
+            for (int i = 0; i < 300 && !Log.Contains("Application started"); i++) Thread.Sleep(100);
             File.WriteAllText(Path.Combine(ExeDir, "BDOService.ini"), $"[InstallSettings]\nBDOPath={Folder}\n\n[BDOApi]\nurl={url}\ntestUrl=\ntest=false\n");
             foreach (var cache in Directory.GetFiles(ExeDir, "*.actoken")) File.Delete(cache);
 
