@@ -4,4 +4,6 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build stubs/BdoApi
+dotnet build stubs/KsefApi
 dotnet test tests/BDOService.Tests
+dotnet test tests/KsefClient20.Tests

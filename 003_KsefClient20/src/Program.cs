@@ -19,7 +19,6 @@ using KSeF.Client.Core.Models.Invoices.Common;
 using KSeF.Client.Core.Models.Sessions;
 using KSeF.Client.Core.Models.Sessions.OnlineSession;
 using KSeF.Client.Core.Models.Sessions.OnlineSession.Send;
-using KSeF.Client.Core.Models.Visualization;
 using KSeF.Client.DI;
 using KsefClient20;
 using Microsoft.Extensions.DependencyInjection;

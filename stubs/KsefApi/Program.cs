@@ -1,0 +1,258 @@
+// Stand-in for the KSeF 2.0 servers, which can't be had here. It keeps everything in memory: the
+// contexts it knows, the service status and the notices come from data.json beside it, and its RSA
+// key pair is made at start. Sign-in is a plain stand-in: a signed request whose XML signature
+// verifies, whose challenge it issued and whose context NIP it knows is accepted, and the tokens
+// are random strings that it keeps. Start it with
+//   dotnet KsefApi.dll --urls http://127.0.0.1:5090
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Xml;
+using System.Xml.Linq;
+
+KSeF.Client.Extensions.CryptographyConfigInitializer.EnsureInitialized();
+var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!.AsObject();
+var contexts = data["contexts"]!.AsArray().ToDictionary(c => (string)c!["nip"], c => c!["permissions"]!.AsArray().Select(p => (string)p).ToList());
+var tokenLifetime = TimeSpan.FromSeconds((int)data["accessTokenLifetimeSeconds"]!);
+var rsa = RSA.Create(2048);
+var challenges = new HashSet<string>();
+var operations = new Dictionary<string, Operation>();
+var accessTokens = new Dictionary<string, (string Nip, DateTimeOffset ValidUntil)>();
+var refreshTokens = new Dictionary<string, string>();
+var sessions = new Dictionary<string, Session>();
+var invoices = new List<Invoice>();
+var gate = new SemaphoreSlim(1);
+
+var app = WebApplication.CreateBuilder(args).Build();
+app.Use(async (ctx, next) => { await gate.WaitAsync(); try { await next(); } finally { gate.Release(); } });
+
+app.MapGet("/status", () => Results.Json(new { status = (string)data["status"], messages = data["messages"] }));
+app.MapGet("/messages", () => Results.Json(data["messages"]));
+app.MapGet("/v2/security/public-key", () => Results.Json(new { publicKeyPem = rsa.ExportSubjectPublicKeyInfoPem() }));
+
+app.MapPost("/v2/auth/challenge", () =>
+{
+    var challenge = $"{DateTime.UtcNow:yyyyMMdd}-CR-{Convert.ToHexString(RandomNumberGenerator.GetBytes(15))}";
+    challenges.Add(challenge);
+    return Results.Json(new { challenge, timestamp = DateTimeOffset.UtcNow });
+});
+
+app.MapPost("/v2/auth/xades-signature", async (HttpRequest r) =>
+{
+    var op = new Operation { Reference = NewReference("AU"), AuthToken = NewToken() };
+    try
+    {
+        var doc = new XmlDocument { PreserveWhitespace = true };
+        doc.LoadXml(await new StreamReader(r.Body).ReadToEndAsync());
+        var signed = new SignedXml(doc);
+        signed.LoadXml((XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
+        var challenge = doc.DocumentElement!.ChildNodes.OfType<XmlElement>().FirstOrDefault(e => e.LocalName == "Challenge")?.InnerText;
+        op.Nip = doc.DocumentElement.GetElementsByTagName("Nip", doc.DocumentElement.NamespaceURI).OfType<XmlElement>().FirstOrDefault()?.InnerText;
+        (op.Code, op.Description) = !signed.CheckSignature() ? (460, "Nieprawidłowy podpis")
+            : !challenges.Remove(challenge ?? "") ? (450, "Nieznane lub użyte wyzwanie")
+            : !contexts.ContainsKey(op.Nip ?? "") ? (410, $"Nieznany kontekst NIP {op.Nip}")
+            : (200, "Uwierzytelnianie zakończone sukcesem");
+    }
+    catch (Exception ex)
+    {
+        (op.Code, op.Description) = (460, "Nieprawidłowy podpis: " + ex.Message);
+    }
+    operations[op.Reference] = op;
+    return Results.Json(new { referenceNumber = op.Reference, authenticationToken = new { token = op.AuthToken, validUntil = DateTimeOffset.UtcNow.AddMinutes(10) } }, statusCode: 202);
+});
+
+app.MapGet("/v2/auth/{reference}", (HttpRequest r, string reference) =>
+    operations.TryGetValue(reference, out var op) && Bearer(r) == op.AuthToken
+        ? Results.Json(new { status = new { code = op.Code, description = op.Description } })
+        : Error(401, "Nieprawidłowy token uwierzytelniania"));
+
+app.MapPost("/v2/auth/token/redeem", (HttpRequest r) =>
+{
+    var op = operations.Values.FirstOrDefault(o => o.AuthToken == Bearer(r));
+    if (op == null || op.Code != 200 || op.Redeemed) return Error(400, "Uwierzytelnianie nie zakończyło się sukcesem lub tokeny zostały już pobrane");
+    op.Redeemed = true;
+    var refresh = NewToken();
+    refreshTokens[refresh] = op.Nip;
+    return Results.Json(new { accessToken = NewAccessToken(op.Nip), refreshToken = new { token = refresh, validUntil = DateTimeOffset.UtcNow.AddDays(7) } });
+});
+
+app.MapPost("/v2/sessions/online", async (HttpRequest r) =>
+{
+    var nip = Nip(r);
+    if (nip == null) return TokenError(r);
+    var body = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
+    var session = new Session
+    {
+        Reference = NewReference("SO"), Nip = nip,
+        Key = rsa.Decrypt(Convert.FromBase64String((string)body["encryption"]!["encryptedSymmetricKey"]), RSAEncryptionPadding.OaepSHA256),
+        Iv = Convert.FromBase64String((string)body["encryption"]!["initializationVector"])
+    };
+    sessions[session.Reference] = session;
+    return Results.Json(new { referenceNumber = session.Reference, validUntil = DateTimeOffset.UtcNow.AddHours(12) }, statusCode: 201);
+});
+
+app.MapPost("/v2/sessions/online/{reference}/invoices", async (HttpRequest r, string reference) =>
+{
+    var nip = Nip(r);
+    if (nip == null) return TokenError(r);
+    if (!sessions.TryGetValue(reference, out var session) || session.Nip != nip || !session.Open) return Error(400, $"Sesja {reference} nie jest otwarta");
+    var body = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
+    using var aes = Aes.Create();
+    aes.Key = session.Key;
+    var content = aes.DecryptCbc(Convert.FromBase64String((string)body["encryptedInvoiceContent"]), session.Iv);
+    var invoice = Accept(nip, content, (string)body["invoiceHash"]);
+    invoice.Offline = (bool?)body["offlineMode"] == true;
+    session.Invoices.Add(invoice);
+    return Results.Json(new { referenceNumber = invoice.Reference }, statusCode: 202);
+});
+
+app.MapGet("/v2/sessions/{reference}", (HttpRequest r, string reference) => WithSession(r, reference, s =>
+    Results.Json(new { status = s.Open ? new { code = 100, description = "Sesja otwarta" } : new { code = 200, description = "Sesja przetworzona" } })));
+
+app.MapGet("/v2/sessions/{reference}/invoices", (HttpRequest r, string reference) => WithSession(r, reference, s => SessionInvoices(s.Invoices)));
+app.MapGet("/v2/sessions/{reference}/invoices/failed", (HttpRequest r, string reference) => WithSession(r, reference, s => SessionInvoices(s.Invoices.Where(i => i.Code >= 400))));
+app.MapPost("/v2/sessions/online/{reference}/close", (HttpRequest r, string reference) => WithSession(r, reference, s => { s.Open = false; return Results.NoContent(); }));
+
+app.MapPost("/v2/invoices/query/metadata", async (HttpRequest r, int pageOffset, int pageSize) =>
+{
+    var nip = Nip(r);
+    if (nip == null) return TokenError(r);
+    var filters = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
+    var subject = (string)filters["subjectType"];
+    DateTime from = DateTime.Parse((string)filters["dateRange"]!["from"], CultureInfo.InvariantCulture).Date, to = DateTime.Parse((string)filters["dateRange"]!["to"], CultureInfo.InvariantCulture).Date;
+    var found = invoices.Where(i => i.Code == 200 && (subject == "Subject1" ? i.SellerNip == nip : subject == "Subject2" && i.BuyerNip == nip)
+        && i.IssueDate.Date >= from && i.IssueDate.Date <= to).ToList();
+    return Results.Json(new
+    {
+        hasMore = found.Count > (pageOffset + 1) * pageSize,
+        invoices = found.Skip(pageOffset * pageSize).Take(pageSize).Select(i => new
+        {
+            ksefNumber = i.KsefNumber, invoiceNumber = i.Number, issueDate = i.IssueDate, invoicingDate = i.InvoicingDate,
+            seller = new { nip = i.SellerNip, name = i.SellerName }, buyer = new { nip = i.BuyerNip, name = i.BuyerName },
+            netAmount = i.Net, vatAmount = i.Vat, grossAmount = i.Gross, currency = i.Currency, invoiceType = i.Type
+        })
+    });
+});
+
+app.MapGet("/v2/invoices/ksef/{ksefNumber}", (HttpRequest r, string ksefNumber) =>
+{
+    var nip = Nip(r);
+    if (nip == null) return TokenError(r);
+    var invoice = invoices.FirstOrDefault(i => i.KsefNumber == ksefNumber && (i.SellerNip == nip || i.BuyerNip == nip));
+    return invoice == null ? Error(404, $"Nie znaleziono faktury {ksefNumber}") : Results.Bytes(invoice.Content, "application/xml");
+});
+
+app.Run();
+
+static IResult Error(int status, string message) => Results.Json(new { message }, statusCode: status);
+static string NewToken() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+static string NewReference(string kind) => $"{DateTime.UtcNow:yyyyMMdd}-{kind}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(5))}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(5))}";
+static string Bearer(HttpRequest r) => r.Headers.Authorization.ToString() is var h && h.StartsWith("Bearer ") ? h.Substring(7) : null;
+
+object NewAccessToken(string nip)
+{
+    var token = NewToken();
+    accessTokens[token] = (nip, DateTimeOffset.UtcNow + tokenLifetime);
+    return new { token, validUntil = accessTokens[token].ValidUntil };
+}
+
+// The context NIP of a valid access token, or null.
+string Nip(HttpRequest r) => accessTokens.TryGetValue(Bearer(r) ?? "", out var t) && t.ValidUntil > DateTimeOffset.UtcNow ? t.Nip : null;
+
+IResult TokenError(HttpRequest r) => Error(401, accessTokens.ContainsKey(Bearer(r) ?? "") ? "Token dostępu wygasł" : "Nieprawidłowy token dostępu");
+
+IResult WithSession(HttpRequest r, string reference, Func<Session, IResult> handler)
+{
+    var nip = Nip(r);
+    if (nip == null) return TokenError(r);
+    return sessions.TryGetValue(reference, out var s) && s.Nip == nip ? handler(s) : Error(404, $"Nie znaleziono sesji {reference}");
+}
+
+IResult SessionInvoices(IEnumerable<Invoice> list) => Results.Json(new
+{
+    invoices = list.Select(i => new
+    {
+        referenceNumber = i.Reference, invoiceNumber = i.Number, ksefNumber = i.KsefNumber, invoicingDate = i.InvoicingDate,
+        status = new { code = i.Code, description = i.Description }
+    })
+});
+
+// Reads an invoice by local names and stores it when the seller is the signed-in context;
+// otherwise it is failed with a code of 400 or more.
+Invoice Accept(string nip, byte[] content, string hash)
+{
+    var invoice = new Invoice { Reference = NewReference("EE"), Content = content, InvoicingDate = DateTimeOffset.UtcNow };
+    try
+    {
+        if (hash != null && Convert.ToBase64String(SHA256.HashData(content)) != hash) throw new InvalidDataException("Skrót faktury nie zgadza się z jej treścią");
+        var xml = XDocument.Load(new MemoryStream(content));
+        string Value(XElement scope, string name) => scope?.Descendants().FirstOrDefault(e => e.Name.LocalName == name)?.Value;
+        decimal Amount(string name) => decimal.Parse(Value(xml.Root, name) ?? "0", CultureInfo.InvariantCulture);
+        var seller = xml.Descendants().FirstOrDefault(e => e.Name.LocalName == "Podmiot1");
+        var buyer = xml.Descendants().FirstOrDefault(e => e.Name.LocalName == "Podmiot2");
+        invoice.SellerNip = Value(seller, "NIP");
+        invoice.SellerName = Value(seller, "Nazwa");
+        invoice.BuyerNip = Value(buyer, "NIP");
+        invoice.BuyerName = Value(buyer, "Nazwa");
+        invoice.IssueDate = DateTime.ParseExact(Value(xml.Root, "P_1"), "yyyy-MM-dd", CultureInfo.InvariantCulture);
+        invoice.Number = Value(xml.Root, "P_2");
+        invoice.Net = Amount("P_13_1");
+        invoice.Vat = Amount("P_14_1");
+        invoice.Gross = Amount("P_15");
+        invoice.Currency = Value(xml.Root, "KodWaluty");
+        var type = Value(xml.Root, "RodzajFaktury") ?? "VAT";
+        invoice.Type = type.Length > 1 ? type.Substring(0, 1) + type.Substring(1).ToLowerInvariant().Replace("_", "") : type;
+        if (invoice.SellerNip != nip) throw new InvalidDataException($"NIP sprzedawcy {invoice.SellerNip} nie jest NIP-em kontekstu {nip}");
+        invoice.Code = 200;
+        invoice.Description = "Sukces";
+        invoice.KsefNumber = KsefNumber(invoice.SellerNip);
+        invoices.Add(invoice);
+    }
+    catch (Exception ex)
+    {
+        invoice.Code = 450;
+        invoice.Description = "Błąd weryfikacji semantyki dokumentu faktury: " + ex.Message;
+    }
+    return invoice;
+}
+
+// NIP-YYYYMMDD-, 12 hex digits, a dash and the CRC-8 (polynomial 0x07) of what comes before it.
+static string KsefNumber(string nip)
+{
+    var number = $"{nip}-{DateTime.UtcNow:yyyyMMdd}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(6))}";
+    byte crc = 0;
+    foreach (var b in System.Text.Encoding.ASCII.GetBytes(number))
+    {
+        crc ^= b;
+        for (int i = 0; i < 8; i++) crc = (byte)((crc & 0x80) != 0 ? (crc << 1) ^ 0x07 : crc << 1);
+    }
+    return $"{number}-{crc:X2}";
+}
+
+class Operation
+{
+    public string Reference, AuthToken, Nip, Description;
+    public int Code;
+    public bool Redeemed;
+}
+
+class Session
+{
+    public string Reference, Nip;
+    public byte[] Key, Iv;
+    public bool Open = true;
+    public List<Invoice> Invoices = new();
+}
+
+class Invoice
+{
+    public string Reference, KsefNumber, Number, SellerNip, SellerName, BuyerNip, BuyerName, Currency, Type, Description;
+    public byte[] Content;
+    public int Code;
+    public bool Offline;
+    public DateTime IssueDate;
+    public DateTimeOffset InvoicingDate;
+    public decimal Net, Vat, Gross;
+}
