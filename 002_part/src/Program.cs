@@ -50,6 +50,9 @@ internal class Program
             default:
                 break;
         }
+        // KSeFBaseUrl (appsettings.json or the environment) replaces the address when it is set.
+        if (!string.IsNullOrEmpty(configuration["KSeFBaseUrl"]))
+            baseUrl = configuration["KSeFBaseUrl"]!;
 
         ClientSettings settings = new ClientSettings();
         configuration.Bind("ClientSettings", settings);

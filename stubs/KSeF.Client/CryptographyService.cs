@@ -59,6 +59,13 @@ namespace KSeF.Client.Api.Services
             return aes.EncryptCbc(content, iv, PaddingMode.PKCS7);
         }
 
+        public byte[] DecryptBytesWithAES256(byte[] content, byte[] key, byte[] iv)
+        {
+            using var aes = Aes.Create();
+            aes.Key = key;
+            return aes.DecryptCbc(content, iv, PaddingMode.PKCS7);
+        }
+
         public FileMetadata GetMetaData(byte[] content) => new FileMetadata { HashSHA = Convert.ToBase64String(SHA256.HashData(content)), FileSize = content.Length };
 
         private class PublicKeyResponse

@@ -8,6 +8,7 @@ using KSeF.Client.Core.Interfaces.Clients;
 using KSeF.Client.Core.Models.Authorization;
 using KSeF.Client.Core.Models.Invoices;
 using KSeF.Client.Core.Models.Sessions;
+using KSeF.Client.Core.Models.Sessions.BatchSession;
 using KSeF.Client.Core.Models.Sessions.OnlineSession;
 using KSeF.Client.Core.Models.Sessions.OnlineSession.Send;
 using KSeF.Client.DI;
@@ -33,7 +34,7 @@ namespace KSeF.Client.Clients
         /// </summary>
         public async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, string token, HttpContent content, CancellationToken cancellationToken)
         {
-            var request = new HttpRequestMessage(method, new Uri(options.BaseUrl.TrimEnd('/') + "/" + path)) { Content = content };
+            var request = new HttpRequestMessage(method, new Uri(path.Contains("://") ? path : options.BaseUrl.TrimEnd('/') + "/" + path)) { Content = content };
             if (token != null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             foreach (var header in options.CustomHeaders ?? new Dictionary<string, string>()) request.Headers.TryAddWithoutValidation(header.Key, header.Value);
             var response = await http.SendAsync(request, cancellationToken);
@@ -93,5 +94,33 @@ namespace KSeF.Client.Clients
             var response = await SendAsync(HttpMethod.Get, $"v2/invoices/ksef/{ksefNumber}", accessToken, null, cancellationToken);
             return await response.Content.ReadAsStringAsync(cancellationToken);
         }
+    
+        public Task<RefreshTokenResponse> RefreshAccessTokenAsync(string refreshToken, CancellationToken cancellationToken = default)
+            => CallAsync<RefreshTokenResponse>(HttpMethod.Post, "v2/auth/token/refresh", refreshToken, null, cancellationToken);
+
+        public Task<OpenBatchSessionResponse> OpenBatchSessionAsync(OpenBatchSessionRequest request, string accessToken, CancellationToken cancellationToken = default)
+            => CallAsync<OpenBatchSessionResponse>(HttpMethod.Post, "v2/sessions/batch", accessToken, request, cancellationToken);
+
+        /// <summary>Uploads one encrypted part to the address that the opened session gave for it.</summary>
+        public Task SendBatchPartAsync(PartUploadRequest part, byte[] content, CancellationToken cancellationToken = default)
+            => SendAsync(new HttpMethod(part.Method), part.Url, null, new ByteArrayContent(content), cancellationToken);
+
+        public Task CloseBatchSessionAsync(string sessionReferenceNumber, string accessToken, CancellationToken cancellationToken = default)
+            => SendAsync(HttpMethod.Post, $"v2/sessions/batch/{sessionReferenceNumber}/close", accessToken, null, cancellationToken);
+
+        public Task<OperationResponse> ExportInvoicesAsync(InvoiceExportRequest request, string accessToken, CancellationToken cancellationToken = default)
+            => CallAsync<OperationResponse>(HttpMethod.Post, "v2/invoices/exports", accessToken, request, cancellationToken);
+
+        public Task<InvoiceExportStatusResponse> GetInvoiceExportStatusAsync(string referenceNumber, string accessToken, CancellationToken cancellationToken = default)
+            => CallAsync<InvoiceExportStatusResponse>(HttpMethod.Get, $"v2/invoices/exports/{referenceNumber}", accessToken, null, cancellationToken);
+
+        public async Task<byte[]> DownloadPackagePartAsync(InvoicePackagePart part, CancellationToken cancellationToken = default)
+        {
+            var response = await SendAsync(new HttpMethod(part.Method), part.Url, null, null, cancellationToken);
+            return await response.Content.ReadAsByteArrayAsync(cancellationToken);
+        }
+
+        public Task<PermissionsResponse> GetContextPermissionsAsync(string accessToken, CancellationToken cancellationToken = default)
+            => CallAsync<PermissionsResponse>(HttpMethod.Get, "v2/permissions", accessToken, null, cancellationToken);
     }
 }

@@ -90,6 +90,17 @@ namespace KSeF.Client.Core.Models.Authorization
         public TokenInfo AccessToken { get; set; }
         public TokenInfo RefreshToken { get; set; }
     }
+
+    public class RefreshTokenResponse
+    {
+        public TokenInfo AccessToken { get; set; }
+    }
+
+    public class PermissionsResponse
+    {
+        /// <summary>The names of the permissions granted in the signed-in context, e.g. InvoiceWrite.</summary>
+        public List<string> Permissions { get; set; }
+    }
 }
 
 namespace KSeF.Client.Core.Models.Invoices.Common
@@ -148,6 +159,42 @@ namespace KSeF.Client.Core.Models.Invoices
         public bool HasMore { get; set; }
         public List<InvoiceSummary> Invoices { get; set; }
     }
+
+    public class InvoiceExportRequest
+    {
+        public EncryptionInfo Encryption { get; set; }
+        public InvoiceQueryFilters Filters { get; set; }
+    }
+
+    public class OperationResponse
+    {
+        public string ReferenceNumber { get; set; }
+    }
+
+    public class InvoicePackagePart
+    {
+        public int OrdinalNumber { get; set; }
+        public string Method { get; set; }
+        public string Url { get; set; }
+    }
+
+    /// <summary>
+    /// An export's package: its encrypted zip in parts, holding the invoices and _metadata.json.
+    /// IsTruncated tells that more invoices remain, from LastPermanentStorageDate on.
+    /// </summary>
+    public class InvoicePackage
+    {
+        public int InvoiceCount { get; set; }
+        public bool IsTruncated { get; set; }
+        public DateTimeOffset? LastPermanentStorageDate { get; set; }
+        public List<InvoicePackagePart> Parts { get; set; }
+    }
+
+    public class InvoiceExportStatusResponse
+    {
+        public StatusInfo Status { get; set; }
+        public InvoicePackage Package { get; set; }
+    }
 }
 
 namespace KSeF.Client.Core.Models.QRCode
@@ -180,6 +227,7 @@ namespace KSeF.Client.Core.Models.Sessions
     public class SessionInvoice
     {
         public string ReferenceNumber { get; set; }
+        public string InvoiceFileName { get; set; }
         public string InvoiceNumber { get; set; }
         public string KsefNumber { get; set; }
         public DateTimeOffset InvoicingDate { get; set; }
@@ -189,6 +237,45 @@ namespace KSeF.Client.Core.Models.Sessions
     public class SessionInvoicesResponse
     {
         public List<SessionInvoice> Invoices { get; set; }
+    }
+}
+
+namespace KSeF.Client.Core.Models.Sessions.BatchSession
+{
+    public class BatchFilePart
+    {
+        public int OrdinalNumber { get; set; }
+        public long FileSize { get; set; }
+        public string FileHash { get; set; }
+    }
+
+    /// <summary>The zip of the invoices: its size and hash before encryption, and its encrypted parts.</summary>
+    public class BatchFile
+    {
+        public long FileSize { get; set; }
+        public string FileHash { get; set; }
+        public List<BatchFilePart> FileParts { get; set; }
+    }
+
+    public class OpenBatchSessionRequest
+    {
+        public FormCode FormCode { get; set; }
+        public BatchFile BatchFile { get; set; }
+        public EncryptionInfo Encryption { get; set; }
+        public bool OfflineMode { get; set; }
+    }
+
+    public class PartUploadRequest
+    {
+        public int OrdinalNumber { get; set; }
+        public string Method { get; set; }
+        public string Url { get; set; }
+    }
+
+    public class OpenBatchSessionResponse
+    {
+        public string ReferenceNumber { get; set; }
+        public List<PartUploadRequest> PartUploadRequests { get; set; }
     }
 }
 

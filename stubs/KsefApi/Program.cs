@@ -2,9 +2,12 @@
 // contexts it knows, the service status and the notices come from data.json beside it, and its RSA
 // key pair is made at start. Sign-in is a plain stand-in: a signed request whose XML signature
 // verifies, whose challenge it issued and whose context NIP it knows is accepted, and the tokens
-// are random strings that it keeps. Start it with
+// are random strings that it keeps. The settings in data.json (the access tokens' lifetime, the
+// cap of an export package, the seconds that exports and batch sessions take) can be given on the
+// command line too, e.g. --accessTokenLifetimeSeconds 2. Start it with
 //   dotnet KsefApi.dll --urls http://127.0.0.1:5090
 using System.Globalization;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
 using System.Text.Json;
@@ -15,7 +18,6 @@ using System.Xml.Linq;
 KSeF.Client.Extensions.CryptographyConfigInitializer.EnsureInitialized();
 var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!.AsObject();
 var contexts = data["contexts"]!.AsArray().ToDictionary(c => (string)c!["nip"], c => c!["permissions"]!.AsArray().Select(p => (string)p).ToList());
-var tokenLifetime = TimeSpan.FromSeconds((int)data["accessTokenLifetimeSeconds"]!);
 var rsa = RSA.Create(2048);
 var challenges = new HashSet<string>();
 var operations = new Dictionary<string, Operation>();
@@ -23,9 +25,12 @@ var accessTokens = new Dictionary<string, (string Nip, DateTimeOffset ValidUntil
 var refreshTokens = new Dictionary<string, string>();
 var sessions = new Dictionary<string, Session>();
 var invoices = new List<Invoice>();
+var exports = new Dictionary<string, Export>();
 var gate = new SemaphoreSlim(1);
 
 var app = WebApplication.CreateBuilder(args).Build();
+int Setting(string name) => int.Parse(app.Configuration[name] ?? data[name]!.ToString());
+var tokenLifetime = TimeSpan.FromSeconds(Setting("accessTokenLifetimeSeconds"));
 app.Use(async (ctx, next) => { await gate.WaitAsync(); try { await next(); } finally { gate.Release(); } });
 
 app.MapGet("/status", () => Results.Json(new { status = (string)data["status"], messages = data["messages"] }));
@@ -109,7 +114,8 @@ app.MapPost("/v2/sessions/online/{reference}/invoices", async (HttpRequest r, st
 });
 
 app.MapGet("/v2/sessions/{reference}", (HttpRequest r, string reference) => WithSession(r, reference, s =>
-    Results.Json(new { status = s.Open ? new { code = 100, description = "Sesja otwarta" } : new { code = 200, description = "Sesja przetworzona" } })));
+    Results.Json(new { status = s.Open ? new { code = 100, description = "Sesja otwarta" }
+        : DateTimeOffset.UtcNow < s.ProcessedAt ? new { code = 150, description = "Trwa przetwarzanie" } : new { code = 200, description = "Sesja przetworzona" } })));
 
 app.MapGet("/v2/sessions/{reference}/invoices", (HttpRequest r, string reference) => WithSession(r, reference, s => SessionInvoices(s.Invoices)));
 app.MapGet("/v2/sessions/{reference}/invoices/failed", (HttpRequest r, string reference) => WithSession(r, reference, s => SessionInvoices(s.Invoices.Where(i => i.Code >= 400))));
@@ -119,21 +125,8 @@ app.MapPost("/v2/invoices/query/metadata", async (HttpRequest r, int pageOffset,
 {
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
-    var filters = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
-    var subject = (string)filters["subjectType"];
-    DateTime from = DateTime.Parse((string)filters["dateRange"]!["from"], CultureInfo.InvariantCulture).Date, to = DateTime.Parse((string)filters["dateRange"]!["to"], CultureInfo.InvariantCulture).Date;
-    var found = invoices.Where(i => i.Code == 200 && (subject == "Subject1" ? i.SellerNip == nip : subject == "Subject2" && i.BuyerNip == nip)
-        && i.IssueDate.Date >= from && i.IssueDate.Date <= to).ToList();
-    return Results.Json(new
-    {
-        hasMore = found.Count > (pageOffset + 1) * pageSize,
-        invoices = found.Skip(pageOffset * pageSize).Take(pageSize).Select(i => new
-        {
-            ksefNumber = i.KsefNumber, invoiceNumber = i.Number, issueDate = i.IssueDate, invoicingDate = i.InvoicingDate,
-            seller = new { nip = i.SellerNip, name = i.SellerName }, buyer = new { nip = i.BuyerNip, name = i.BuyerName },
-            netAmount = i.Net, vatAmount = i.Vat, grossAmount = i.Gross, currency = i.Currency, invoiceType = i.Type
-        })
-    });
+    var found = Find(nip, JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!).ToList();
+    return Results.Json(new { hasMore = found.Count > (pageOffset + 1) * pageSize, invoices = found.Skip(pageOffset * pageSize).Take(pageSize).Select(Summary) });
 });
 
 app.MapGet("/v2/invoices/ksef/{ksefNumber}", (HttpRequest r, string ksefNumber) =>
@@ -143,6 +136,105 @@ app.MapGet("/v2/invoices/ksef/{ksefNumber}", (HttpRequest r, string ksefNumber) 
     var invoice = invoices.FirstOrDefault(i => i.KsefNumber == ksefNumber && (i.SellerNip == nip || i.BuyerNip == nip));
     return invoice == null ? Error(404, $"Nie znaleziono faktury {ksefNumber}") : Results.Bytes(invoice.Content, "application/xml");
 });
+
+app.MapPost("/v2/auth/token/refresh", (HttpRequest r) =>
+    refreshTokens.TryGetValue(Bearer(r) ?? "", out var nip) ? Results.Json(new { accessToken = NewAccessToken(nip) }) : Error(401, "Nieprawidłowy token odświeżania"));
+
+app.MapGet("/v2/permissions", (HttpRequest r) => Nip(r) is string nip ? Results.Json(new { permissions = contexts[nip] }) : TokenError(r));
+
+app.MapPost("/v2/sessions/batch", async (HttpRequest r) =>
+{
+    var nip = Nip(r);
+    if (nip == null) return TokenError(r);
+    var body = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
+    var session = new Session
+    {
+        Reference = NewReference("SB"), Nip = nip, Batch = body,
+        Key = rsa.Decrypt(Convert.FromBase64String((string)body["encryption"]!["encryptedSymmetricKey"]), RSAEncryptionPadding.OaepSHA256),
+        Iv = Convert.FromBase64String((string)body["encryption"]!["initializationVector"])
+    };
+    sessions[session.Reference] = session;
+    return Results.Json(new
+    {
+        referenceNumber = session.Reference,
+        partUploadRequests = body["batchFile"]!["fileParts"]!.AsArray().Select(p => new { ordinalNumber = (int)p!["ordinalNumber"], method = "PUT", url = $"{r.Scheme}://{r.Host}/v2/upload/{session.Reference}/{(int)p["ordinalNumber"]}" })
+    }, statusCode: 201);
+});
+
+app.MapPut("/v2/upload/{reference}/{part:int}", async (HttpRequest r, string reference, int part) =>
+{
+    if (!sessions.TryGetValue(reference, out var session) || session.Batch == null || !session.Open) return Error(400, $"Sesja {reference} nie przyjmuje części");
+    var content = new MemoryStream();
+    await r.Body.CopyToAsync(content);
+    session.Parts[part] = content.ToArray();
+    return Results.Created();
+});
+
+// Closing a batch session decrypts its parts and reads each invoice of the zip; the session is
+// processed batchProcessingSeconds later.
+app.MapPost("/v2/sessions/batch/{reference}/close", (HttpRequest r, string reference) => WithSession(r, reference, s =>
+{
+    using var aes = Aes.Create();
+    aes.Key = s.Key;
+    var zip = aes.DecryptCbc(s.Parts.OrderBy(p => p.Key).SelectMany(p => p.Value).ToArray(), s.Iv);
+    if (Convert.ToBase64String(SHA256.HashData(zip)) != (string)s.Batch["batchFile"]!["fileHash"]) return Error(400, "Skrót paczki nie zgadza się z jej treścią");
+    using var archive = new ZipArchive(new MemoryStream(zip));
+    foreach (var entry in archive.Entries)
+    {
+        var content = new MemoryStream();
+        entry.Open().CopyTo(content);
+        var invoice = Accept(s.Nip, content.ToArray(), null);
+        invoice.FileName = entry.FullName;
+        invoice.Offline = (bool?)s.Batch["offlineMode"] == true;
+        s.Invoices.Add(invoice);
+    }
+    s.Open = false;
+    s.ProcessedAt = DateTimeOffset.UtcNow.AddSeconds(Setting("batchProcessingSeconds"));
+    return Results.NoContent();
+}));
+
+// An export holds, in one encrypted zip, up to exportPackageCap invoices in the order of their
+// permanent storage, with _metadata.json; it is ready exportProcessingSeconds later.
+app.MapPost("/v2/invoices/exports", async (HttpRequest r) =>
+{
+    var nip = Nip(r);
+    if (nip == null) return TokenError(r);
+    var body = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
+    var found = Find(nip, body["filters"]!).OrderBy(i => i.InvoicingDate).ToList();
+    var package = found.Take(Setting("exportPackageCap")).ToList();
+    var zip = new MemoryStream();
+    using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+    {
+        foreach (var invoice in package)
+            using (var stream = archive.CreateEntry(invoice.KsefNumber + ".xml").Open()) stream.Write(invoice.Content);
+        using (var stream = archive.CreateEntry("_metadata.json").Open()) JsonSerializer.Serialize(stream, new { invoices = package.Select(Summary) });
+    }
+    using var aes = Aes.Create();
+    aes.Key = rsa.Decrypt(Convert.FromBase64String((string)body["encryption"]!["encryptedSymmetricKey"]), RSAEncryptionPadding.OaepSHA256);
+    var export = new Export
+    {
+        Reference = NewReference("EX"), Nip = nip, ReadyAt = DateTimeOffset.UtcNow.AddSeconds(Setting("exportProcessingSeconds")), Count = package.Count,
+        Truncated = found.Count > package.Count, LastDate = package.LastOrDefault()?.InvoicingDate,
+        Content = aes.EncryptCbc(zip.ToArray(), Convert.FromBase64String((string)body["encryption"]!["initializationVector"]))
+    };
+    exports[export.Reference] = export;
+    return Results.Json(new { referenceNumber = export.Reference }, statusCode: 201);
+});
+
+app.MapGet("/v2/invoices/exports/{reference}", (HttpRequest r, string reference) =>
+{
+    var nip = Nip(r);
+    if (nip == null) return TokenError(r);
+    if (!exports.TryGetValue(reference, out var e) || e.Nip != nip) return Error(404, $"Nie znaleziono eksportu {reference}");
+    if (DateTimeOffset.UtcNow < e.ReadyAt) return Results.Json(new { status = new { code = 100, description = "Eksport w toku" } });
+    return Results.Json(new
+    {
+        status = new { code = 200, description = "Eksport zakończony" },
+        package = new { invoiceCount = e.Count, isTruncated = e.Truncated, lastPermanentStorageDate = e.LastDate, parts = new[] { new { ordinalNumber = 1, method = "GET", url = $"{r.Scheme}://{r.Host}/v2/download/{reference}/1" } } }
+    });
+});
+
+app.MapGet("/v2/download/{reference}/1", (string reference) => exports.TryGetValue(reference, out var e) ? Results.Bytes(e.Content) : Error(404, $"Nie znaleziono eksportu {reference}"));
 
 app.Run();
 
@@ -170,11 +262,30 @@ IResult WithSession(HttpRequest r, string reference, Func<Session, IResult> hand
     return sessions.TryGetValue(reference, out var s) && s.Nip == nip ? handler(s) : Error(404, $"Nie znaleziono sesji {reference}");
 }
 
+// The stored invoices of the context as seller (Subject1) or buyer (Subject2), by the date range's
+// issue or permanent storage date.
+IEnumerable<Invoice> Find(string nip, JsonNode filters)
+{
+    var subject = (string)filters["subjectType"];
+    var range = filters["dateRange"]!;
+    DateTimeOffset from = DateTimeOffset.Parse((string)range["from"], CultureInfo.InvariantCulture), to = DateTimeOffset.Parse((string)range["to"], CultureInfo.InvariantCulture);
+    bool byIssue = (string)range["dateType"] == "Issue";
+    return invoices.Where(i => i.Code == 200 && (subject == "Subject1" ? i.SellerNip == nip : subject == "Subject2" && i.BuyerNip == nip)
+        && (byIssue ? i.IssueDate.Date >= from.Date && i.IssueDate.Date <= to.Date : i.InvoicingDate >= from && i.InvoicingDate <= to));
+}
+
+static object Summary(Invoice i) => new
+{
+    ksefNumber = i.KsefNumber, invoiceNumber = i.Number, issueDate = i.IssueDate, invoicingDate = i.InvoicingDate,
+    seller = new { nip = i.SellerNip, name = i.SellerName }, buyer = new { nip = i.BuyerNip, name = i.BuyerName },
+    netAmount = i.Net, vatAmount = i.Vat, grossAmount = i.Gross, currency = i.Currency, invoiceType = i.Type
+};
+
 IResult SessionInvoices(IEnumerable<Invoice> list) => Results.Json(new
 {
     invoices = list.Select(i => new
     {
-        referenceNumber = i.Reference, invoiceNumber = i.Number, ksefNumber = i.KsefNumber, invoicingDate = i.InvoicingDate,
+        referenceNumber = i.Reference, invoiceFileName = i.FileName, invoiceNumber = i.Number, ksefNumber = i.KsefNumber, invoicingDate = i.InvoicingDate,
         status = new { code = i.Code, description = i.Description }
     })
 });
@@ -244,11 +355,24 @@ class Session
     public byte[] Key, Iv;
     public bool Open = true;
     public List<Invoice> Invoices = new();
+    public JsonNode Batch;
+    public Dictionary<int, byte[]> Parts = new();
+    public DateTimeOffset ProcessedAt;
+}
+
+class Export
+{
+    public string Reference, Nip;
+    public byte[] Content;
+    public int Count;
+    public bool Truncated;
+    public DateTimeOffset ReadyAt;
+    public DateTimeOffset? LastDate;
 }
 
 class Invoice
 {
-    public string Reference, KsefNumber, Number, SellerNip, SellerName, BuyerNip, BuyerName, Currency, Type, Description;
+    public string Reference, FileName, KsefNumber, Number, SellerNip, SellerName, BuyerNip, BuyerName, Currency, Type, Description;
     public byte[] Content;
     public int Code;
     public bool Offline;

@@ -23,7 +23,12 @@ namespace KsefClient20.Tests
         private readonly Process server;
         private readonly StringBuilder log = new StringBuilder();
 
-        public KsefFixture()
+        public KsefFixture() : this("")
+        {
+        }
+
+        /// <summary>standInSettings are the stand-in's settings on its command line, e.g. "--exportPackageCap 2".</summary>
+        public KsefFixture(string standInSettings)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -31,7 +36,7 @@ namespace KsefClient20.Tests
             listener.Stop();
             Root = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(Root, "stubs"))) Root = Path.GetDirectoryName(Root.TrimEnd('/'));
-            server = new Process { StartInfo = new ProcessStartInfo("dotnet", $"{Root}/stubs/KsefApi/bin/Debug/net10.0/KsefApi.dll --urls {Url}") { RedirectStandardOutput = true } };
+            server = new Process { StartInfo = new ProcessStartInfo("dotnet", $"{Root}/stubs/KsefApi/bin/Debug/net10.0/KsefApi.dll --urls {Url} {standInSettings}") { RedirectStandardOutput = true } };
             server.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
             server.Start();
             server.BeginOutputReadLine();
