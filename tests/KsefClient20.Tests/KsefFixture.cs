@@ -28,7 +28,7 @@ namespace KsefClient20.Tests
         }
 
         /// <summary>standInSettings are the stand-in's settings on its command line, e.g. "--exportPackageCap 2".</summary>
-        public KsefFixture(string standInSettings)
+        internal KsefFixture(string standInSettings)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
