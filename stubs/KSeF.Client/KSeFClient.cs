@@ -49,7 +49,7 @@ namespace KSeF.Client.Clients
         public async Task<T> CallAsync<T>(HttpMethod method, string path, string token, object body = null, CancellationToken cancellationToken = default)
         {
             var response = await SendAsync(method, path, token, body == null ? null : JsonContent.Create(body, body.GetType(), options: Json), cancellationToken);
-            return response.Content.Headers.ContentLength == 0 ? default : await response.Content.ReadFromJsonAsync<T>(Json, cancellationToken);
+            return await response.Content.ReadFromJsonAsync<T>(Json, cancellationToken);
         }
 
         public Task<AuthenticationChallengeResponse> GetAuthChallengeAsync(CancellationToken cancellationToken = default)

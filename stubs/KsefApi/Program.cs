@@ -87,14 +87,7 @@ app.MapPost("/v2/sessions/online", async (HttpRequest r) =>
 {
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
-    var body = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
-    var session = new Session
-    {
-        Reference = NewReference("SO"), Nip = nip,
-        Key = rsa.Decrypt(Convert.FromBase64String((string)body["encryption"]!["encryptedSymmetricKey"]), RSAEncryptionPadding.OaepSHA256),
-        Iv = Convert.FromBase64String((string)body["encryption"]!["initializationVector"])
-    };
-    sessions[session.Reference] = session;
+    var session = OpenSession("SO", nip, await ReadJson(r));
     return Results.Json(new { referenceNumber = session.Reference, validUntil = DateTimeOffset.UtcNow.AddHours(12) }, statusCode: 201);
 });
 
@@ -103,11 +96,8 @@ app.MapPost("/v2/sessions/online/{reference}/invoices", async (HttpRequest r, st
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
     if (!sessions.TryGetValue(reference, out var session) || session.Nip != nip || !session.Open) return Error(400, $"Sesja {reference} nie jest otwarta");
-    var body = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
-    using var aes = Aes.Create();
-    aes.Key = session.Key;
-    var content = aes.DecryptCbc(Convert.FromBase64String((string)body["encryptedInvoiceContent"]), session.Iv);
-    var invoice = Accept(nip, content, (string)body["invoiceHash"]);
+    var body = await ReadJson(r);
+    var invoice = Accept(nip, session.Decrypt(Convert.FromBase64String((string)body["encryptedInvoiceContent"])), (string)body["invoiceHash"]);
     invoice.Offline = (bool?)body["offlineMode"] == true;
     session.Invoices.Add(invoice);
     return Results.Json(new { referenceNumber = invoice.Reference }, statusCode: 202);
@@ -125,7 +115,7 @@ app.MapPost("/v2/invoices/query/metadata", async (HttpRequest r, int pageOffset,
 {
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
-    var found = Find(nip, JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!).ToList();
+    var found = Find(nip, await ReadJson(r)).ToList();
     return Results.Json(new { hasMore = found.Count > (pageOffset + 1) * pageSize, invoices = found.Skip(pageOffset * pageSize).Take(pageSize).Select(Summary) });
 });
 
@@ -146,14 +136,9 @@ app.MapPost("/v2/sessions/batch", async (HttpRequest r) =>
 {
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
-    var body = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
-    var session = new Session
-    {
-        Reference = NewReference("SB"), Nip = nip, Batch = body,
-        Key = rsa.Decrypt(Convert.FromBase64String((string)body["encryption"]!["encryptedSymmetricKey"]), RSAEncryptionPadding.OaepSHA256),
-        Iv = Convert.FromBase64String((string)body["encryption"]!["initializationVector"])
-    };
-    sessions[session.Reference] = session;
+    var body = await ReadJson(r);
+    var session = OpenSession("SB", nip, body);
+    session.Batch = body;
     return Results.Json(new
     {
         referenceNumber = session.Reference,
@@ -174,9 +159,7 @@ app.MapPut("/v2/upload/{reference}/{part:int}", async (HttpRequest r, string ref
 // processed batchProcessingSeconds later.
 app.MapPost("/v2/sessions/batch/{reference}/close", (HttpRequest r, string reference) => WithSession(r, reference, s =>
 {
-    using var aes = Aes.Create();
-    aes.Key = s.Key;
-    var zip = aes.DecryptCbc(s.Parts.OrderBy(p => p.Key).SelectMany(p => p.Value).ToArray(), s.Iv);
+    var zip = s.Decrypt(s.Parts.OrderBy(p => p.Key).SelectMany(p => p.Value).ToArray());
     if (Convert.ToBase64String(SHA256.HashData(zip)) != (string)s.Batch["batchFile"]!["fileHash"]) return Error(400, "Skrót paczki nie zgadza się z jej treścią");
     using var archive = new ZipArchive(new MemoryStream(zip));
     foreach (var entry in archive.Entries)
@@ -199,7 +182,7 @@ app.MapPost("/v2/invoices/exports", async (HttpRequest r) =>
 {
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
-    var body = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
+    var body = await ReadJson(r);
     var found = Find(nip, body["filters"]!).OrderBy(i => i.InvoicingDate).ToList();
     var package = found.Take(Setting("exportPackageCap")).ToList();
     var zip = new MemoryStream();
@@ -210,7 +193,7 @@ app.MapPost("/v2/invoices/exports", async (HttpRequest r) =>
         using (var stream = archive.CreateEntry("_metadata.json").Open()) JsonSerializer.Serialize(stream, new { invoices = package.Select(Summary) });
     }
     using var aes = Aes.Create();
-    aes.Key = rsa.Decrypt(Convert.FromBase64String((string)body["encryption"]!["encryptedSymmetricKey"]), RSAEncryptionPadding.OaepSHA256);
+    aes.Key = SymmetricKey(body["encryption"]!);
     var export = new Export
     {
         Reference = NewReference("EX"), Nip = nip, ReadyAt = DateTimeOffset.UtcNow.AddSeconds(Setting("exportProcessingSeconds")), Count = package.Count,
@@ -242,6 +225,22 @@ static IResult Error(int status, string message) => Results.Json(new { message }
 static string NewToken() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
 static string NewReference(string kind) => $"{DateTime.UtcNow:yyyyMMdd}-{kind}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(5))}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(5))}";
 static string Bearer(HttpRequest r) => r.Headers.Authorization.ToString() is var h && h.StartsWith("Bearer ") ? h.Substring(7) : null;
+
+static async Task<JsonNode> ReadJson(HttpRequest r) => JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!;
+
+// The AES key that the client wrapped with RSA-OAEP under the stand-in's public key.
+byte[] SymmetricKey(JsonNode encryption) => rsa.Decrypt(Convert.FromBase64String((string)encryption["encryptedSymmetricKey"]), RSAEncryptionPadding.OaepSHA256);
+
+Session OpenSession(string kind, string nip, JsonNode body)
+{
+    var session = new Session
+    {
+        Reference = NewReference(kind), Nip = nip, Key = SymmetricKey(body["encryption"]!),
+        Iv = Convert.FromBase64String((string)body["encryption"]!["initializationVector"])
+    };
+    sessions[session.Reference] = session;
+    return session;
+}
 
 object NewAccessToken(string nip)
 {
@@ -358,6 +357,13 @@ class Session
     public JsonNode Batch;
     public Dictionary<int, byte[]> Parts = new();
     public DateTimeOffset ProcessedAt;
+
+    public byte[] Decrypt(byte[] content)
+    {
+        using var aes = Aes.Create();
+        aes.Key = Key;
+        return aes.DecryptCbc(content, Iv);
+    }
 }
 
 class Export

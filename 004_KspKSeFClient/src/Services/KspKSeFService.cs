@@ -2,6 +2,7 @@ using KSeF.Client.Api.Builders.Auth;
 using KSeF.Client.Api.Services;
 using KSeF.Client.Core.Interfaces.Clients;
 using KSeF.Client.Core.Interfaces.Services;
+using KSeF.Client.Core.Models;
 using KSeF.Client.Core.Models.Authorization;
 using KSeF.Client.Core.Models.Invoices;
 using KSeF.Client.Core.Models.Sessions;
@@ -147,17 +148,8 @@ namespace Ksp.KSeFClient
                 await Limited(() => ksefClient.SendBatchPartAsync(session.PartUploadRequests.Single(), encrypted, cancellationToken));
                 await Limited(() => ksefClient.CloseBatchSessionAsync(session.ReferenceNumber, token, cancellationToken));
 
-                for (int attempt = 1; ; attempt++)
-                {
-                    var status = await Limited(() => ksefClient.GetSessionStatusAsync(session.ReferenceNumber, token, cancellationToken));
-                    if (status.Status.Code == 200)
-                        break;
-                    if (status.Status.Code >= 400)
-                        throw new KspKSeFException($"Sesja {session.ReferenceNumber}: {status.Status.Code} {status.Status.Description}");
-                    if (attempt >= settings.WaitForBatchStatusMaxAttempts)
-                        throw new KspKSeFException($"Sesja {session.ReferenceNumber} nie została przetworzona po {attempt} próbach");
-                    await Task.Delay(TimeSpan.FromSeconds(settings.WaitForBatchStatusSleepTimeSeconds), cancellationToken);
-                }
+                await WaitUntilDone(() => Limited(() => ksefClient.GetSessionStatusAsync(session.ReferenceNumber, token, cancellationToken)), s => s.Status,
+                    $"Sesja {session.ReferenceNumber}", "nie została przetworzona", settings.WaitForBatchStatusMaxAttempts, settings.WaitForBatchStatusSleepTimeSeconds, cancellationToken);
 
                 var invoices = await Limited(() => ksefClient.GetSessionInvoicesAsync(session.ReferenceNumber, token, files.Count, cancellationToken));
                 foreach (var file in answer.Files)
@@ -237,18 +229,8 @@ namespace Ksp.KSeFClient
                 };
                 var operation = await Call(t => ksefClient.ExportInvoicesAsync(new InvoiceExportRequest { Encryption = encryption.EncryptionInfo, Filters = filters }, t, cancellationToken));
 
-                InvoiceExportStatusResponse status;
-                for (int attempt = 1; ; attempt++)
-                {
-                    status = await Call(t => ksefClient.GetInvoiceExportStatusAsync(operation.ReferenceNumber, t, cancellationToken));
-                    if (status.Status.Code == 200)
-                        break;
-                    if (status.Status.Code >= 400)
-                        throw new KspKSeFException($"Eksport {operation.ReferenceNumber}: {status.Status.Code} {status.Status.Description}");
-                    if (attempt >= settings.WaitForInvoiceExportStatusMaxAttempts)
-                        throw new KspKSeFException($"Eksport {operation.ReferenceNumber} nie został przygotowany po {attempt} próbach");
-                    await Task.Delay(TimeSpan.FromSeconds(settings.WaitForInvoiceExportStatusSleepTimeSeconds), cancellationToken);
-                }
+                var status = await WaitUntilDone(() => Call(t => ksefClient.GetInvoiceExportStatusAsync(operation.ReferenceNumber, t, cancellationToken)), s => s.Status,
+                    $"Eksport {operation.ReferenceNumber}", "nie został przygotowany", settings.WaitForInvoiceExportStatusMaxAttempts, settings.WaitForInvoiceExportStatusSleepTimeSeconds, cancellationToken);
 
                 var encrypted = new List<byte>();
                 foreach (var part in status.Package.Parts.OrderBy(p => p.OrdinalNumber))
@@ -290,6 +272,27 @@ namespace Ksp.KSeFClient
                 answer.ErrorMessage = ex.Message;
             }
             return answer;
+        }
+
+        /// <summary>
+        /// Polls until the status code is 200 and returns that reply, every sleepSeconds and at
+        /// most maxAttempts times. A code of 400 or more, or the last attempt, throws.
+        /// </summary>
+        private static async Task<T> WaitUntilDone<T>(Func<Task<T>> poll, Func<T, StatusInfo> statusOf, string what, string notDone,
+            int maxAttempts, int sleepSeconds, CancellationToken cancellationToken)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                var reply = await poll();
+                var status = statusOf(reply);
+                if (status.Code == 200)
+                    return reply;
+                if (status.Code >= 400)
+                    throw new KspKSeFException($"{what}: {status.Code} {status.Description}");
+                if (attempt >= maxAttempts)
+                    throw new KspKSeFException($"{what} {notDone} po {attempt} próbach");
+                await Task.Delay(TimeSpan.FromSeconds(sleepSeconds), cancellationToken);
+            }
         }
 
         private async Task<T> Limited<T>(Func<Task<T>> call)
