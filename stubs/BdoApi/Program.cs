@@ -23,6 +23,9 @@ foreach (var card in data["keoCards"]!.AsArray().Select(c => c!.AsObject()))
     entries[S(card, "keoId")] = kinds.ToDictionary(k => k, k => Enumerable.Range(1, int.TryParse(S(card["entries"]?.AsObject(), k), out var n) ? n : 0)
         .Select(i => new JsonObject { [IdName(k)] = $"{S(card, "keoId")}-{k}-{i}", ["collectedMass"] = 1, ["collectionWay"] = "NOT_OBLIGATED_WASTE_HOLDER" }).ToList());
 }
+foreach (var company in companies)
+    foreach (var eup in company.Eups()) { eup["companyId"] = S(company, "companyId"); eup["isActive"] = true; }
+var keoNumber = keoCards.Count;
 var kpoCards = new Dictionary<string, JsonObject>();
 var tokens = new Dictionary<string, string>();
 var gate = new SemaphoreSlim(1);
@@ -124,7 +127,7 @@ app.MapPost(Keo + "/create", async (HttpRequest r) =>
     {
         if (WasteCode(S(b, "WasteCodeId")) == null) return Error(400, $"Nieznany kod odpadu {S(b, "WasteCodeId")}");
         var year = DateTime.Now.Year;
-        var card = new JsonObject { ["keoId"] = Guid.NewGuid().ToString(), ["eupId"] = eup, ["year"] = year, ["cardNumber"] = $"{keoCards.Count + 1}/{year}/KEO" };
+        var card = new JsonObject { ["keoId"] = Guid.NewGuid().ToString(), ["eupId"] = eup, ["year"] = year, ["cardNumber"] = $"{++keoNumber}/{year}/KEO" };
         CopyKeo(b, card);
         keoCards.Add(card);
         entries[S(card, "keoId")] = kinds.ToDictionary(k => k, k => new List<JsonObject>());

@@ -87,6 +87,7 @@ app.MapPost("/v2/sessions/online", async (HttpRequest r) =>
 {
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
+    if (Refused(nip, "InvoiceWrite") is IResult refused) return refused;
     var session = OpenSession("SO", nip, await ReadJson(r));
     return Results.Json(new { referenceNumber = session.Reference, validUntil = DateTimeOffset.UtcNow.AddHours(12) }, statusCode: 201);
 });
@@ -115,6 +116,7 @@ app.MapPost("/v2/invoices/query/metadata", async (HttpRequest r, int pageOffset,
 {
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
+    if (Refused(nip, "InvoiceRead") is IResult refused) return refused;
     var found = Find(nip, await ReadJson(r)).ToList();
     return Results.Json(new { hasMore = found.Count > (pageOffset + 1) * pageSize, invoices = found.Skip(pageOffset * pageSize).Take(pageSize).Select(Summary) });
 });
@@ -123,6 +125,7 @@ app.MapGet("/v2/invoices/ksef/{ksefNumber}", (HttpRequest r, string ksefNumber) 
 {
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
+    if (Refused(nip, "InvoiceRead") is IResult refused) return refused;
     var invoice = invoices.FirstOrDefault(i => i.KsefNumber == ksefNumber && (i.SellerNip == nip || i.BuyerNip == nip));
     return invoice == null ? Error(404, $"Nie znaleziono faktury {ksefNumber}") : Results.Bytes(invoice.Content, "application/xml");
 });
@@ -136,6 +139,7 @@ app.MapPost("/v2/sessions/batch", async (HttpRequest r) =>
 {
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
+    if (Refused(nip, "InvoiceWrite") is IResult refused) return refused;
     var body = await ReadJson(r);
     var session = OpenSession("SB", nip, body);
     session.Batch = body;
@@ -182,6 +186,7 @@ app.MapPost("/v2/invoices/exports", async (HttpRequest r) =>
 {
     var nip = Nip(r);
     if (nip == null) return TokenError(r);
+    if (Refused(nip, "InvoiceRead") is IResult refused) return refused;
     var body = await ReadJson(r);
     var found = Find(nip, body["filters"]!).OrderBy(i => i.InvoicingDate).ToList();
     var package = found.Take(Setting("exportPackageCap")).ToList();
@@ -252,6 +257,9 @@ object NewAccessToken(string nip)
 // The context NIP of a valid access token, or null.
 string Nip(HttpRequest r) => accessTokens.TryGetValue(Bearer(r) ?? "", out var t) && t.ValidUntil > DateTimeOffset.UtcNow ? t.Nip : null;
 
+// A call that needs a permission that the context lacks in data.json.
+IResult Refused(string nip, string permission) => contexts[nip].Contains(permission) ? null : Error(403, $"Brak uprawnienia {permission} w kontekście NIP {nip}");
+
 IResult TokenError(HttpRequest r) => Error(401, accessTokens.ContainsKey(Bearer(r) ?? "") ? "Token dostępu wygasł" : "Nieprawidłowy token dostępu");
 
 IResult WithSession(HttpRequest r, string reference, Func<Session, IResult> handler)
@@ -313,6 +321,7 @@ Invoice Accept(string nip, byte[] content, string hash)
         invoice.Gross = Amount("P_15");
         invoice.Currency = Value(xml.Root, "KodWaluty");
         var type = Value(xml.Root, "RodzajFaktury") ?? "VAT";
+        if (!new[] { "VAT", "KOR", "ZAL", "ROZ", "UPR", "KOR_ZAL", "KOR_ROZ" }.Contains(type)) throw new InvalidDataException($"Nieznany rodzaj faktury {type}");
         invoice.Type = type.Length > 1 ? type.Substring(0, 1) + type.Substring(1).ToLowerInvariant().Replace("_", "") : type;
         if (invoice.SellerNip != nip) throw new InvalidDataException($"NIP sprzedawcy {invoice.SellerNip} nie jest NIP-em kontekstu {nip}");
         invoice.Code = 200;

@@ -77,7 +77,9 @@ namespace BDOService.Tests
         [Fact]
         public void GetEupList_GivesTheAccountsSites()
         {
-            Assert.Equal(new[] { "eup-1", "eup-2" }, Values(Resp(Process(new { Action = "getEupList" })), "eupId"));
+            var resp = Resp(Process(new { Action = "getEupList" }));
+            Assert.Equal(new[] { "eup-1", "eup-2" }, Values(resp, "eupId"));
+            Assert.Equal(new[] { "c-1/True", "c-1/True" }, Values(resp, "companyId").Zip(Values(resp, "isActive"), (c, a) => c + "/" + a));
         }
 
         [Fact]

@@ -120,7 +120,7 @@ namespace KspKSeFClient.Tests
         }
 
         [Fact]
-        public void BadArguments_ExitWithMinusOne_AndAWrongPasswordIsEachCompanysErr()
+        public void BadArguments_ExitWithMinusOne_AndAWrongPasswordOrAMissingFolderIsTheCompanysError()
         {
             using var fx = new KsefFixture();
             Assert.Equal(255, Run(fx, KsefFixture.Password, null));
@@ -128,7 +128,9 @@ namespace KspKSeFClient.Tests
             File.WriteAllText(notARequest, "<Inne/>");
             Assert.Equal(255, Run(fx, KsefFixture.Password, notARequest));
 
-            Assert.Equal(0, Run(fx, "zle-haslo", Request(fx, Firma(fx, "1111111111", 1, "CheckPermission", fx.Dir), Firma(fx, "2222222222", 2, "Download", fx.Dir))));
+            Assert.Equal(0, Run(fx, "zle-haslo", Request(fx, Firma(fx, "1111111111", 3, "Send", Path.Combine(fx.Dir, "brak")),
+                Firma(fx, "1111111111", 1, "CheckPermission", fx.Dir), Firma(fx, "2222222222", 2, "Download", fx.Dir))));
+            Assert.Contains("Nie można odczytać katalogu path_xml", Answer(fx, "Send", 3).Element("Uwagi").Value);
             Assert.Contains("Nie udało się wczytać certyfikatu", Answer(fx, "CheckPermission", 1).Element("Err").Value);
             Assert.Contains("Nie udało się wczytać certyfikatu", Answer(fx, "Download", 2).Element("Err").Value);
         }

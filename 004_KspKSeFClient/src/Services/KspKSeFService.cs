@@ -113,8 +113,20 @@ namespace Ksp.KSeFClient
         /// </summary>
         private async Task<EndSendResponseModel> Send(Company company, Func<X509Certificate2> certificate, CancellationToken cancellationToken)
         {
-            var files = Directory.GetFiles(company.PathXml, "*.xml").OrderBy(f => f).ToList();
-            var answer = new EndSendResponseModel { CurrentDate = DateTime.Now, Files = files.Select(f => new Model.FileInfo { Name = Path.GetFileName(f) }).ToList() };
+            var answer = new EndSendResponseModel { CurrentDate = DateTime.Now };
+            List<string> files;
+            try
+            {
+                files = Directory.GetFiles(company.PathXml, "*.xml").OrderBy(f => f).ToList();
+            }
+            catch (Exception ex)
+            {
+                // No file carries the error, and the Send answer has no Err of its own.
+                logger.LogError(ex, "Nie można odczytać katalogu {Path} firmy {Nip}", company.PathXml, company.TaxId);
+                answer.Remarks = "Nie można odczytać katalogu path_xml: " + ex.Message;
+                return answer;
+            }
+            answer.Files = files.Select(f => new Model.FileInfo { Name = Path.GetFileName(f) }).ToList();
             if (files.Count == 0)
             {
                 answer.Remarks = "Brak plików xml do wysłania";
