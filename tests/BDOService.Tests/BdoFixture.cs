@@ -72,9 +72,9 @@ namespace BDOService.Tests
             new FileProcessor().processFile(path);
         }
 
-        public void ProcessFileJson(string path)
+        public void ProcessFileJson(string path, string culture = "pl-PL")
         {
-            Thread.CurrentThread.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
             new FileProcessor().processFileJson(path);
         }
 

@@ -20,15 +20,21 @@ namespace BDOService.Tests
         }
 
         /// <summary>Drops a .json request, as from the site eup-1, and handles it as the timer does.</summary>
-        private string Process(object request, string eupId = "eup-1")
+        private string Process(object request, string eupId = "eup-1", string culture = "pl-PL")
         {
             var json = JObject.FromObject(request);
             json["ClientId"] = "klient-testowy";
             json["ClientSecret"] = "sekret-testowy";
             json["MiejsceDzialalnosci"] = new JObject { ["EupId"] = eupId };
+            return Process(json.ToString(), culture);
+        }
+
+        private string Process(string text, string culture = "pl-PL")
+        {
             string path = Path.Combine(fx.Folder, Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, json.ToString(), Encoding.GetEncoding(1250));
-            fx.Service.ProcessFileJson(path);
+            File.WriteAllText(path, text, Encoding.GetEncoding(1250));
+            fx.Service.ProcessFileJson(path, culture);
+            Assert.False(File.Exists(path));
             Assert.True(File.Exists(Path.ChangeExtension(path, ".readed")));
             return path;
         }
@@ -62,10 +68,16 @@ namespace BDOService.Tests
             }
         }
 
-        [Fact]
-        public void NewKeo_CreatesCards()
+        [Theory]
+        [InlineData("pl-PL")]
+        [InlineData("en-US")]
+        public void NewKeo_CreatesCards_WithTheMassReadInAnyCulture(string culture)
         {
-            var resp = Resp(Process(new { NewKeo = new[] { new { TmpId = "t1", IdKodOdpadu = 3, WytwarzanieOdpadow = true, MasaOdpadow = "2.5" }, new { TmpId = "t2", IdKodOdpadu = 4, WytwarzanieOdpadow = false, MasaOdpadow = "1,25" } } }));
+            // The token cache is written in the culture that reads it, so the run starts and ends without it.
+            string cache = Path.Combine(fx.ExeDir, "eup-1.actoken");
+            File.Delete(cache);
+            var resp = Resp(Process(new { NewKeo = new[] { new { TmpId = "t1", IdKodOdpadu = 3, WytwarzanieOdpadow = true, MasaOdpadow = "2.5" }, new { TmpId = "t2", IdKodOdpadu = 4, WytwarzanieOdpadow = false, MasaOdpadow = "1,25" } } }, culture: culture));
+            File.Delete(cache);
 
             Assert.Equal(new[] { "t1", "t2" }, Values(resp, "TmpId"));
             Assert.All(Values(resp, "CardNumber"), n => Assert.EndsWith("/KEO", n));
@@ -100,6 +112,13 @@ namespace BDOService.Tests
             Assert.Equal(new[] { "c-2" }, Values(Resp(Process(new { Action = "SEARCHCOMPANY", EupId = "eup-1", SearchTxt = "2222222222" })), "companyId"));
             Assert.Equal(new[] { "c-2", "c-4" }, Values(Resp(Process(new { Action = "SEARCHCOMPANYALL", EupId = "eup-1", SearchTxt = "Transport" })), "companyId"));
             Assert.Equal("Brak wyników", JsonError(Process(new { Action = "SEARCHCOMPANY", EupId = "eup-1", SearchTxt = "2222222" })));
+        }
+
+        [Fact]
+        public void MalformedRequestOrUnknownAction_IsAnsweredWithAnError()
+        {
+            Assert.NotEmpty(JsonError(Process("{\"ClientId\": ")));
+            Assert.Equal("Nierozpoznana akcja GETLIST", JsonError(Process(new { Action = "GETLIST" })));
         }
 
         [Fact]

@@ -31,11 +31,12 @@ namespace BDOService.Tests
         private static string[] Lines(params string[][] parts) => parts.SelectMany(p => p).ToArray();
 
         /// <summary>Drops the request into the monitored folder and handles it as the timer does.</summary>
-        private string Process(string[] lines)
+        private string Process(string[] lines, string path = null)
         {
-            string path = Path.Combine(fx.Folder, Guid.NewGuid().ToString("N") + ".txt");
+            path = path ?? Path.Combine(fx.Folder, Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllLines(path, lines, Encoding.GetEncoding(1250));
             fx.Service.ProcessFile(path);
+            Assert.False(File.Exists(path));
             Assert.True(File.Exists(Path.ChangeExtension(path, ".readed")));
             return path;
         }
@@ -85,7 +86,8 @@ namespace BDOService.Tests
 
             string deleted = Process(Lines(Credentials, Address, Card(), new[] { "", "KPODELETE", kpoId }));
             Assert.True(File.Exists(Path.ChangeExtension(deleted, ".ok")));
-            Assert.Contains("Nie znaleziono karty KPO", Err(Process(Lines(Credentials, Address, Card(), new[] { "", "KPODELETE", kpoId }))));
+            // A request under the name of one already handled is handled too.
+            Assert.Contains("Nie znaleziono karty KPO", Err(Process(Lines(Credentials, Address, Card(), new[] { "", "KPODELETE", kpoId }), deleted)));
         }
 
         [Theory]

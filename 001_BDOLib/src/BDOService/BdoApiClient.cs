@@ -1316,8 +1316,8 @@ namespace BDOService
                     try
                     {
                         response = client.Execute(request);
-                        // A network failure leaves response null. Status is then false, and the
-                        // else branch below dereferences response.
+                        // An exception leaves response null. Status is then false, and the
+                        // exception's message stays in Msg.
                         result.Status = (c == 1 && response.StatusCode == HttpStatusCode.Created) || (c == 2 && response.StatusCode == HttpStatusCode.OK);
                     }
                     catch (Exception ex2)
@@ -1352,7 +1352,7 @@ namespace BDOService
                         }
 
                     }
-                    else
+                    else if (response != null)
                     {
                         result.Msg = response.Content;
                     }

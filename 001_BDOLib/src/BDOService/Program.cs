@@ -67,13 +67,13 @@ namespace BDOService
                 // of the batch.
                 try
                 {
-                    // The extension check is case-sensitive, so a file ending in ".TXT" is listed
-                    // by getFiles but then silently skipped here.
-                    if (Path.GetExtension(file).Equals(".txt"))
+                    // The extension check ignores case, as the folder listing does, so a file
+                    // ending in ".TXT" is handled too.
+                    if (Path.GetExtension(file).Equals(".txt", StringComparison.OrdinalIgnoreCase))
                     {
                         fp.processFile(file);
                     }
-                    else if (Path.GetExtension(file).Equals(".json"))
+                    else if (Path.GetExtension(file).Equals(".json", StringComparison.OrdinalIgnoreCase))
                     {
                         fp.processFileJson(file);
                     }
@@ -189,9 +189,14 @@ namespace BDOService
             return kpo;
         }
 
+        /// <summary>
+        /// A .readed file left by an earlier request of the same name is replaced, as its result
+        /// files are, so the new request is not sent again on the next tick.
+        /// </summary>
         private void markFileAsReaded(string baseFilePath) {
             try
             {
+                File.Delete(Path.ChangeExtension(baseFilePath, ".readed"));
                 File.Move(baseFilePath, Path.ChangeExtension(baseFilePath, ".readed"));
             }
             catch (Exception ex) { }
@@ -244,9 +249,11 @@ namespace BDOService
             }
             catch(Exception ex)
             {
-                // On a parse failure nothing is written and the file is not renamed, so a
-                // malformed JSON file is read again on every tick.
+                // A malformed JSON file is answered with its parse error and renamed, so it is
+                // not read again on every tick.
                 kEOJsonOutput.Msg = ex.Message;
+                markFileAsReaded(filePath);
+                File.WriteAllText(Path.ChangeExtension(filePath, "jsonerror"), kEOJsonOutput.Msg, System.Text.Encoding.GetEncoding(1250));
                 return;
             }
 
@@ -285,16 +292,15 @@ namespace BDOService
 
                             // An empty list is reported as an error message, so it produces a
                             // .jsonerror file instead of an empty response.
-                            if (kEOJsonOutput.EupList!=null && kEOJsonOutput.EupList.Count==0)
+                            if (kEOJsonOutput.EupList==null || kEOJsonOutput.EupList.Count==0)
                             {
                                 kEOJsonOutput.Msg = "Brak wyników";
                             }
 
                         }
-                        // This if starts a new chain, separate from the GETEUPLIST branch above.
-                        // Each action still matches at most one branch because the action names
-                        // differ.
-                        if (inData.Action.ToUpper().Equals("GETEUPLISTBYCOMPANYID"))
+                        // The chain goes on from the GETEUPLIST branch above, so an action that no
+                        // branch knows reaches the last else and is answered with an error.
+                        else if (inData.Action.ToUpper().Equals("GETEUPLISTBYCOMPANYID"))
                         {
                             string msg = string.Empty;
                             kEOJsonOutput.EupListByCompanyId = new BdoApiClient().GetEupListByCompanyId(inData.ClientId, inData.ClientSecret, inData.EupId, inData.SearchTxt, out msg);
@@ -316,7 +322,7 @@ namespace BDOService
                         else if (inData.Action.ToUpper().Equals("WASTECODELIST"))
                         {
                             kEOJsonOutput.WasteCodeList = new BdoApiClient().GetWasteCodeList(inData.MiejsceDzialalnosci, inData.ClientId, inData.ClientSecret);
-                            if (kEOJsonOutput.WasteCodeList != null && kEOJsonOutput.WasteCodeList.Count == 0)
+                            if (kEOJsonOutput.WasteCodeList == null || kEOJsonOutput.WasteCodeList.Count == 0)
                             {
                                 kEOJsonOutput.Msg = "Brak wyników";
                             }
@@ -342,6 +348,10 @@ namespace BDOService
                             {
                                 kEOJsonOutput.Msg = "Brak wyników";
                             }
+                        }
+                        else if (inData.Action.Trim() != "")
+                        {
+                            kEOJsonOutput.Msg = "Nierozpoznana akcja " + inData.Action;
                         }
 
                     }

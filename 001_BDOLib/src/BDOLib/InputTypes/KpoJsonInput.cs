@@ -42,8 +42,8 @@ namespace BDOLib.InputTypes
         public string MasaOdpadow { get; set; }
 
         /// <summary>
-        /// The dot is turned into a comma before parsing with the current culture, so "12.5" gives
-        /// 12.5 only where the comma is the decimal separator. Text that does not parse yields 0,
+        /// The comma is turned into a dot before parsing with the invariant culture, so "12.5" and
+        /// "12,5" both give 12.5 whatever the machine's culture. Text that does not parse yields 0,
         /// and a null MasaOdpadow throws.
         /// </summary>
         public double MasaOdpadowValue
@@ -51,7 +51,7 @@ namespace BDOLib.InputTypes
             get
             {
                 double retVal = 0;
-                Double.TryParse(MasaOdpadow.Replace('.', ','), out retVal);
+                Double.TryParse(MasaOdpadow.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out retVal);
                 return retVal;
             }
         }
