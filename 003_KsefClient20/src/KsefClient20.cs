@@ -39,10 +39,9 @@ class Program
         int rodzaj = 0;
         int qrPixels = 0;
         int offlineMode = 0;
-        // Each flag takes the next argument as its value. A flag given as the last argument reads
-        // past the end of args and throws IndexOutOfRangeException before any try block. When a
-        // flag is repeated, the last value wins.
-        for (int a = 0; a < args.Length; a++)
+        // Each flag takes the next argument as its value. A flag given as the last argument has
+        // no value and is passed over. When a flag is repeated, the last value wins.
+        for (int a = 0; a + 1 < args.Length; a++)
         {
             if (args[a].Equals("-ksefUrl"))  
             {

@@ -364,10 +364,11 @@ namespace KsefClient20
             }
             catch (Exception exception)
             {
-                // Errors here go to the console, not to result, so the caller gets only the
-                // messages gathered before the failure.
+                // Errors go to the console and, as the last message, to result, so the caller can
+                // tell a failure from an empty status.
                 Console.WriteLine($"STAGEINFO={stageInfo}");
                 Console.WriteLine(exception.Message);
+                result.Add(exception.Message);
             }
 
             return result;
@@ -436,9 +437,9 @@ namespace KsefClient20
 
             stageInfo = "CloseOnlineSessionAsync";
 
-            // Not awaited: the success line is added before the close has finished, and a failed
-            // close is not reported.
-            ksefClient.CloseOnlineSessionAsync(refNumberOnline.ReferenceNumber, accessToken.AccessToken.Token);
+            // Awaited, so the success line is added only after the close has finished, and a
+            // failed close throws to the caller.
+            ksefClient.CloseOnlineSessionAsync(refNumberOnline.ReferenceNumber, accessToken.AccessToken.Token).Wait();
 
             resultList.Add($"{stageInfo};SessionClosed;");
         }
@@ -631,9 +632,9 @@ namespace KsefClient20
 
                 stageInfo = "CloseOnlineSessionAsync";
 
-                // Not awaited, so the session may still be open when the final status line is
-                // recorded below.
-                ksefClient.CloseOnlineSessionAsync(refNumberOnline.ReferenceNumber, token);
+                // Awaited, so the session is closed before the final status line is recorded
+                // below, and a failed close is reported through the catch.
+                ksefClient.CloseOnlineSessionAsync(refNumberOnline.ReferenceNumber, token).Wait();
 
                 stageInfo = "GetSessionStatus";
 
@@ -646,6 +647,7 @@ namespace KsefClient20
             {
                 Console.WriteLine($"STAGEINFO={stageInfo}");
                 Console.WriteLine(e.Message);
+                resultList.Add(e.Message);
             }
             return resultList;
         }

@@ -51,11 +51,15 @@ namespace KsefClient20.Tests
         }
 
         [Fact]
-        public void SendInvoice_SellerNotTheContext_IsRejected()
+        public void SendInvoice_SellerNotTheContext_IsRejected_AndARefusedSessionIsInTheResult()
         {
             string text = Send(fx.Invoice("2222222222", "3333333333", "FV/R/1"));
             Assert.Contains("GetSessionFailedInvoices;StatusCode=450;", text);
             Assert.DoesNotContain("KsefNumber=", text);
+
+            string result = ResultFile();
+            Assert.Equal(0, fx.RunSigned("2222222222", "-ksefOperation", "ksefSendInvoice", "-invFile", fx.Invoice("2222222222", "3333333333", "FV/R/2"), "-resultFilePath", result).Code);
+            Assert.Contains("Brak uprawnienia InvoiceWrite", File.ReadAllText(result, Encoding.GetEncoding(1250)));
         }
 
         [Fact]
@@ -65,6 +69,10 @@ namespace KsefClient20.Tests
             var (code, output) = fx.RunSigned("1111111111", "-ksefOperation", "ksefInvoiceStatus", "-invoiceElementReferenceNumber", Field(sent, "ReferenceNumber"));
             Assert.Equal(0, code);
             Assert.Contains("KsefNumber=" + Field(sent, "KsefNumber"), output);
+
+            string result = ResultFile();
+            fx.RunSigned("1111111111", "-ksefOperation", "ksefInvoiceStatus", "-invoiceElementReferenceNumber", "nieznana-sesja", "-resultFilePath", result);
+            Assert.Contains("nieznana-sesja", File.ReadAllLines(result, Encoding.GetEncoding(1250)).Last());
         }
 
         /// <summary>
