@@ -94,7 +94,9 @@ internal class Program
         await host.StartAsync();
         IHostApplicationLifetime lifetime = host.Services.GetRequiredService<IHostApplicationLifetime>();
 
-        var service = host.Services.GetRequiredService<IKspKSeFService>();
+        // The service is scoped, so it is resolved from a scope of its own, not from the root.
+        using IServiceScope scope = host.Services.CreateScope();
+        var service = scope.ServiceProvider.GetRequiredService<IKspKSeFService>();
         // The job gets the stopping token, so a shutdown signal can cancel it.
         await service.DoWork(lifetime.ApplicationStopping);
 
