@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build stubs/BdoApi
 dotnet build stubs/KsefApi
-dotnet build 002_part/src
+dotnet build src/KspKSeFClient
 results=$(mktemp)
 for project in tests/BDOService.Tests tests/KsefClient20.Tests tests/KspKSeFClient.Tests; do
     dotnet test "$project" | tee -a "$results"

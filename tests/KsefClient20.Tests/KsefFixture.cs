@@ -71,7 +71,7 @@ namespace KsefClient20.Tests
         public (int Code, string Output) Run(params string[] args)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = Dir };
-            start.ArgumentList.Add(Path.Combine(Root, "003_KsefClient20/src/bin/Debug/net10.0/KsefClient20.dll"));
+            start.ArgumentList.Add(Path.Combine(Root, "src/KsefClient20/bin/Debug/net10.0/KsefClient20.dll"));
             foreach (var a in args) start.ArgumentList.Add(a);
             using var process = Process.Start(start);
             string output = process.StandardOutput.ReadToEnd();

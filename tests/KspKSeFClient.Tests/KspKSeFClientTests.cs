@@ -26,7 +26,7 @@ namespace KspKSeFClient.Tests
         private static int Run(KsefFixture fx, string password, string request, params (string, string)[] settings)
         {
             var start = new ProcessStartInfo("dotnet") { WorkingDirectory = fx.Dir, RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(fx.Root, "002_part/src/bin/Debug/net10.0/KspKSeFClient.dll"));
+            start.ArgumentList.Add(Path.Combine(fx.Root, "src/KspKSeFClient/bin/Debug/net10.0/KspKSeFClient.dll"));
             if (password != null) start.ArgumentList.Add(password);
             if (request != null) start.ArgumentList.Add(request);
             start.Environment["KSeFBaseUrl"] = fx.Url;
