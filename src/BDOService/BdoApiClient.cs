@@ -149,7 +149,7 @@ namespace BDOService
             );
             try
             {
-                RestResponse response = (RestResponse)client.Execute(request);
+                IRestResponse response = client.Execute(request);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     EupResponse eupResp = JsonConvert.DeserializeObject<EupResponse>(response.Content);
@@ -215,7 +215,7 @@ namespace BDOService
                 client.AddDefaultHeader("Authorization", string.Format("Bearer {0}", authToken.msg));
                 try
                 {
-                    RestResponse response = (RestResponse)client.Execute(request);
+                    IRestResponse response = client.Execute(request);
                     if (response.StatusCode == HttpStatusCode.OK)
                         return JsonConvert.DeserializeObject<List<WasteCodeListElement>>(response.Content);
                     else
@@ -306,7 +306,7 @@ namespace BDOService
             );
             try
             {
-                RestResponse response = (RestResponse)client.Execute(request);
+                IRestResponse response = client.Execute(request);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     EupResponse eupResp = JsonConvert.DeserializeObject<EupResponse>(response.Content);
@@ -343,7 +343,7 @@ namespace BDOService
             client.AddDefaultHeader("Authorization", string.Format("Bearer {0}", token));
             try
             {
-                RestResponse response = (RestResponse)client.Execute(request);
+                IRestResponse response = client.Execute(request);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     List<PodmiotGetResponse> items = JsonConvert.DeserializeObject<List<PodmiotGetResponse>>(response.Content);
@@ -418,7 +418,7 @@ namespace BDOService
                 client.AddDefaultHeader("Authorization", string.Format("Bearer {0}", token));
                 try
                 {
-                    RestResponse response = (RestResponse)client.Execute(request);
+                    IRestResponse response = client.Execute(request);
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
                         podmioty = new List<PodmiotGetResponse>();
@@ -428,14 +428,11 @@ namespace BDOService
                         // search into a failure.
                         if (!searchAll && items != null)
                         {
-                            if (!searchAll && items != null)
+                            for (int i = 0; i < items.Count; i++)
                             {
-                                for (int i = 0; i < items.Count; i++)
+                                if (items[i].nip.Equals(searchParam))
                                 {
-                                    if (items[i].nip.Equals(searchParam))
-                                    {
-                                        podmioty.Add(items[i]);
-                                    }
+                                    podmioty.Add(items[i]);
                                 }
                             }
                         }
@@ -927,8 +924,7 @@ namespace BDOService
             IRestResponse response = client.Execute(request);
             if (response.StatusCode.Equals(HttpStatusCode.OK))
             {
-                KeoDto keoDto = JsonConvert.DeserializeObject<KeoDto>(response.Content);
-                return keoDto;
+                return JsonConvert.DeserializeObject<KeoDto>(response.Content);
             }
             return null;
         }
@@ -1123,8 +1119,7 @@ namespace BDOService
             o.PaginationParameters.Page.Size = 50;
             o.PaginationParameters.Page.Index = pageIndex;
             request.AddJsonBody(o);
-            IRestResponse keoCollected = client.Execute(request);
-            return keoCollected;
+            return client.Execute(request);
         }
 
         /// <summary>
@@ -1141,8 +1136,7 @@ namespace BDOService
             request.Parameters.Clear();
             client.AddDefaultHeader("Authorization", string.Format("Bearer {0}", statusMsgResult.msg));
             request.AddJsonBody(requestBody);
-            IRestResponse response = client.Execute(request);
-            return response;
+            return client.Execute(request);
         }
 
         /// <summary>

@@ -206,7 +206,7 @@ namespace BDOService
         /// The .ok file is written before the rename. If that write throws, the request stays in
         /// place and is retried on the next tick.
         /// </summary>
-        private void saveKpoOkFIle(string baseFilePath, string fileContent) {
+        private void saveKpoOkFile(string baseFilePath, string fileContent) {
             File.WriteAllText(Path.ChangeExtension(baseFilePath, ".ok"), fileContent);
             markFileAsReaded(baseFilePath);
         }
@@ -704,7 +704,7 @@ namespace BDOService
                             NewKpoResult res = new BdoApiClient().KPO(this.getKpoRequest(fileType));
                             if (res.status)
                             {
-                                this.saveKpoOkFIle(filePath, res.newKpoResponse);
+                                this.saveKpoOkFile(filePath, res.newKpoResponse);
                             }
                             else
                             {
@@ -722,7 +722,7 @@ namespace BDOService
                             NewKpoResult res = new BdoApiClient().KPO(this.getKpoRequest(fileType));
                             if (res.status)
                             {
-                                this.saveKpoOkFIle(filePath, res.newKpoResponse);
+                                this.saveKpoOkFile(filePath, res.newKpoResponse);
                             }
                             else
                             {
@@ -741,7 +741,7 @@ namespace BDOService
                             NewKpoResult res = new BdoApiClient().KPODelete(this.getKpoRequest(fileType));
                             if (res.status)
                             {
-                                this.saveKpoOkFIle(filePath, res.newKpoResponse);
+                                this.saveKpoOkFile(filePath, res.newKpoResponse);
                             }
                             else
                             {

@@ -25,8 +25,7 @@ class Program
         string invFile = string.Empty;
         KsefOperation _operation = KsefOperation.ksefUnknown;            
         string resultFilePath = string.Empty;
-        string invoices = string.Empty;            
-        string invocieElementReferenceNumber = string.Empty;
+        string invoiceElementReferenceNumber = string.Empty;
         string invKsefNumber = string.Empty;            
         string genQr = string.Empty;
         string ksefUrl = string.Empty;
@@ -82,7 +81,7 @@ class Program
             }
             else if (args[a].Equals("-invoiceElementReferenceNumber"))
             {
-                invocieElementReferenceNumber = args[a + 1];
+                invoiceElementReferenceNumber = args[a + 1];
             }
             else if (args[a].Equals("-genQr"))
             {
@@ -147,10 +146,10 @@ class Program
             // Exit code 2 means the required arguments are missing, exit code 1 means an exception
             // was thrown, and exit code 0 means the chosen branch ran. An unknown or unparsed
             // operation always stops here unless it is one of the three exempt operations.
-            if (crtFile.Equals(string.Empty) || keyFile.Equals(string.Empty) || crtPassword.Equals(string.Empty) || nip.Equals(string.Empty) || (_operation.Equals(KsefOperation.ksefSendInvoice) && invFile.Equals(string.Empty)) || _operation.Equals(KsefOperation.ksefUnknown) || (_operation.Equals(KsefOperation.ksefInvoiceStatus) && invocieElementReferenceNumber.Equals(string.Empty)))
+            if (crtFile.Equals(string.Empty) || keyFile.Equals(string.Empty) || crtPassword.Equals(string.Empty) || nip.Equals(string.Empty) || (_operation.Equals(KsefOperation.ksefSendInvoice) && invFile.Equals(string.Empty)) || _operation.Equals(KsefOperation.ksefUnknown) || (_operation.Equals(KsefOperation.ksefInvoiceStatus) && invoiceElementReferenceNumber.Equals(string.Empty)))
             {
                 Console.WriteLine("Missing input parameters");
-                Environment.Exit(2);
+                Environment.Exit((int)ExitCode.ecMissingParam);
             }
         }
 
@@ -198,7 +197,7 @@ class Program
             }
             else if (_operation.Equals(KsefOperation.ksefInvoiceStatus))
             {
-                List<string> errCodes = wrapper.InvoiceStatus(nip, crtFile, keyFile, crtPassword, timeOutMinutes, invocieElementReferenceNumber);                    
+                List<string> errCodes = wrapper.InvoiceStatus(nip, crtFile, keyFile, crtPassword, timeOutMinutes, invoiceElementReferenceNumber);                    
                 if (!resultFilePath.Equals(string.Empty))
                 {
                     File.WriteAllLines(resultFilePath, errCodes, Encoding.GetEncoding(1250));
@@ -357,14 +356,14 @@ class Program
 
             // Environment.Exit is called inside the try block. An exception thrown earlier in any
             // branch skips it and reaches the handler below.
-            Environment.Exit(0);
+            Environment.Exit((int)ExitCode.ecOk);
         }
         catch (Exception ex)
         {
             // stageInfo is read from the wrapper, so the printed prefix shows which stage the
             // failing operation had reached.
             Console.WriteLine("[" + wrapper.stageInfo + "]" + ex.ToString());
-            Environment.Exit(1);
+            Environment.Exit((int)ExitCode.ecException);
         }
     }    
 }

@@ -254,8 +254,6 @@ namespace KsefClient20
         public List<string> GetInvoice(string aNip, string aCrtFile, string aKeyFile, string aCrtPassword, int aTimeoutMinutes, string aResultFile, string ksefNumber)
         {
             List<string> result = new List<string>();
-            var invMetadata = new List<KSeF.Client.Core.Models.Invoices.InvoiceSummary>();
-
             string invStream = string.Empty;
 
             try
@@ -344,7 +342,6 @@ namespace KsefClient20
                         {
                             var firstInvoice = invoicesResponse2.Invoices.First();
                             statusCode = firstInvoice.Status.Code;
-                            string invoiceRefNumber = firstInvoice.ReferenceNumber;
                             statusDesc = $"{stageInfo};StatusCode={firstInvoice.Status.Code};StatusDesc={firstInvoice.Status.Description};KsefNumber={firstInvoice.KsefNumber};";
                             if (statusCode >= 200)
                             {
